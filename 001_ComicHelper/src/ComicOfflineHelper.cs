@@ -25,6 +25,11 @@ namespace ComicHelper
         private const string xDATABASE_PATH = "/OfflineDownload/comicdatabase.bas";
 
         /// <summary>
+        /// 漫畫圖片存放目錄
+        /// </summary>
+        private const string xCOMICDIR = "/OfflineDownload/Comic";
+
+        /// <summary>
         /// 漫畫下載URL前綴
         /// </summary>
         private const string xDOMAIN = "http://c5.contenthost.example";
@@ -358,16 +363,14 @@ namespace ComicHelper
             else
             {
                 mComicNode = mComicRootNode.First();
-                IEnumerable<XElement> mComicChapterNode = mComicRootNode.Where(
+                IEnumerable<XElement> mComicChapterNode = mComicNode.Elements().Skip(1).Where(
                 mXElement => mXElement.Attribute("ChapterId").Value == aChapterId);
-                if (!mComicChapterNode.Any())/* 未曾下載過的漫畫章節 */
+                if (mComicChapterNode.Any())/* 下載過的漫畫章節，以新節點取代 */
                 {
-                    mChapterNode = this.CreateChapterNode(aBookId, aChapterId, aChapterNo);
+                    mComicChapterNode.First().Remove();
                 }
-                else
-                {
-                    mChapterNode = mComicChapterNode.First();
-                }
+
+                mChapterNode = this.CreateChapterNode(aBookId, aChapterId, aChapterNo);
             }
 
             mComicNode.Add(mChapterNode);
@@ -615,7 +618,7 @@ namespace ComicHelper
             // Isolated storage can only delete an empty directory, so every file goes first.
             // GetFileNames returns bare names, so each one is prefixed with the chapter path
             // again.
-            string[] mDeleteFiles = this.xFileStoreage.GetFileNames(xCOMICDIR + "/" + aId + "/" + aChapterId + "/*");
+            string[] mDeleteFiles = this.xFileStoreage.GetFileNames((xCOMICDIR + "/" + aId + "/" + aChapterId + "/*").TrimStart('/'));
             for (int i = 0; i < mDeleteFiles.Length; i++)
             {
                 this.xFileStoreage.DeleteFile(xCOMICDIR + "/" + aId + "/" + aChapterId + "/" + mDeleteFiles[i]);

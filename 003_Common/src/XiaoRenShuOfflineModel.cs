@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.IO.IsolatedStorage;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Animation;
-using Common.Service;
 using System.ComponentModel;
 
 namespace Common

@@ -5,7 +5,6 @@ using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
-using Common.Service;
 using System.Collections.Generic;
 
 namespace Common
@@ -124,9 +123,9 @@ namespace Common
                 XElement lDetailNode = (item.FirstNode as XElement);
                 lXrsOffineMode.Description = lDetailNode == null ? string.Empty : lDetailNode.Value;
                 XElement[] lNodeArray = item.Elements().ToArray();
-                // Index 0 is Detail, so index 1 is the first page. A book with only one page gets
-                // no preview image.
-                lXrsOffineMode.PreviewImage = lNodeArray.Length > 2 ? lNodeArray[1].Value.Remove(0, 1).Replace("/", "-") : string.Empty;
+                // Index 0 is Detail, so index 1 is the first page. A book with no page gets no
+                // preview image.
+                lXrsOffineMode.PreviewImage = lNodeArray.Length > 1 ? lNodeArray[1].Value.Remove(0, 1).Replace("/", "-") : string.Empty;
                 // Dictionary.Add throws if two book nodes share a BookId. DownloadXRS removes the
                 // old node before appending so that this does not happen.
                 lResultDic.Add(lXrsOffineMode.Id, lXrsOffineMode);
@@ -368,7 +367,7 @@ namespace Common
                 // GetFileNames returns bare names, so the folder prefix is added again. Isolated
                 // storage can delete a directory only once it is empty, which is why the files go
                 // first.
-                string[] mFiles = xFileStoreage.GetFileNames(xXIAO_REN_SHU_DIR + "/" + aId + "/*");
+                string[] mFiles = xFileStoreage.GetFileNames((xXIAO_REN_SHU_DIR + "/" + aId + "/*").TrimStart('/'));
                 for (int i = 0; i < mFiles.Length; i++)
                 {
                     xFileStoreage.DeleteFile(xXIAO_REN_SHU_DIR + "/" + aId + "/" + mFiles[i]);

@@ -5,10 +5,6 @@ using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Text;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using System.Xml.Linq;
 
 namespace Common
@@ -49,7 +45,10 @@ namespace Common
             // exists, so later saves can open it with FileMode.Open.
             if (xFileProvider.FileExists(xProfilePath))
             {
-                this.xProfileDoc = XDocument.Load(xFileProvider.OpenFile(xProfilePath, FileMode.Open, FileAccess.Read));
+                using (var lStream = xFileProvider.OpenFile(xProfilePath, FileMode.Open, FileAccess.Read))
+                {
+                    this.xProfileDoc = XDocument.Load(lStream);
+                }
             }
             else
             {

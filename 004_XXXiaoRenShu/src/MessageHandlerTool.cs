@@ -145,7 +145,7 @@ namespace XXXiaoRenShu
         /// <param name="aKey"></param>
         /// <param name="aScsCallBack">FUNCTION：解析完消息后的回调</param>
         /// <param name="aFCallBack">FUNCTION:这个消息来自失败&错误应答</param>
-        public void RegisterCallBack(String aKey, Action<Object> aScsCallBack, Action<Object> aFCallBack)
+        public void RegisterCallBack(String aKey, Action<Object> aScsCallBack, Action<Object> aFCallBack = null)
         {
             // Registering an existing key replaces both callbacks, so the latest registrant gets
             // the reply. Passing null clears that callback.
