@@ -98,7 +98,6 @@ namespace Common
                 xIsConnecting = true;
                 xSocket = lSocket;
             }
-            lSocket.NoDelay = true;
             SocketAsyncEventArgs lConnectArgs = new SocketAsyncEventArgs();
             lConnectArgs.RemoteEndPoint = new DnsEndPoint(xSERVER_HOST, xSERVER_PORT);
             lConnectArgs.UserToken = lSocket;

@@ -166,7 +166,10 @@ namespace XXXiaoRenShu
                 this.GetBookInfoFromLocal(xOfflineModel);
                 return;
             }
-            xContainer.ApplicationBar.IsVisible = false;
+            if (xContainer.ApplicationBar != null)
+            {
+                xContainer.ApplicationBar.IsVisible = false;
+            }
             this.GetBookInfoFromRemote();
         }
 

@@ -13,7 +13,6 @@ using Common;
 using ComicHelper;
 using Microsoft.Phone.Controls;
 using MessageHandlers;
-using XRS_Parser_WP7;
 
 namespace XXXiaoRenShu.Comic
 {
