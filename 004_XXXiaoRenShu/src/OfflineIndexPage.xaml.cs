@@ -77,9 +77,9 @@ namespace XXXiaoRenShu
             foreach (KeyValuePair<string, XiaoRenShuOfflineModel> valuePair in xXRSDic)
             {
                 var mNodeControl = new OfflineIndexControl(valuePair.Value, NavigationService);
-                // Only entries in the Uncomplete state get a tile. Insert(0) puts them in the
-                // reverse of dictionary order.
-                if (valuePair.Value.DownloadState == DownloadStateEnum.Uncomplete)
+                // Only completed downloads get a tile. Insert(0) puts them in the reverse of
+                // dictionary order.
+                if (valuePair.Value.DownloadState == DownloadStateEnum.Completed)
                 {
                     mNodeControl.Margin = new Thickness(0, 5, 5, 0);
                     mNodeControl.DeletedNodeEvent += DeleteNodeFromList;

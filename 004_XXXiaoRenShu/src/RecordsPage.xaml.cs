@@ -134,7 +134,7 @@ namespace XXXiaoRenShu
             }
             if (sender is ComicIndexControl)
             {
-                xComicProfileHelper.DeletSingleRecord((sender as ComicIndexControl).xBookId);
+                xComicProfileHelper.DeletSingleFavo((sender as ComicIndexControl).xBookId);
                 wrpFavo.Children.Remove(sender as ComicIndexControl);
             }
         }

@@ -360,16 +360,16 @@ namespace XXXiaoRenShu.Comic
 
         private void btnHaveALook_Click(object sender, RoutedEventArgs e)
         {
-            var aRecord = xComicProfileHelper.GetComicRecord(xBookId);
+            var aRecord = xComicProfileHelper.GetComicRecord(FilterBookIdFromUrl(xBookId));
             xPageHelper.LockPage();
             xMsgHandler.RegisterCallBack("ServerComicPages", OnGetComicPageSuc);
             if (aRecord != null)
             {
                 //继续之前看的记录
-                xClickedChapter = aRecord.Attribute("chapterno").Value;
-                xChapterId = aRecord.Attribute("chapterid").Value;
+                xClickedChapter = aRecord.Attribute("ChapterNo").Value;
+                xChapterId = aRecord.Attribute("ChapterId").Value;
                 // Resuming rebuilds the chapter URL from the stored book and chapter ids.
-                xMsgHandler.SendMessage("ClientGetComicPages:" + string.Format("/comic/{0}/list_{1}.html", aRecord.Attribute("bookid").Value, xChapterId));
+                xMsgHandler.SendMessage("ClientGetComicPages:" + string.Format("/comic/{0}/list_{1}.html", aRecord.Attribute("BookId").Value, xChapterId));
             }
             else
             {

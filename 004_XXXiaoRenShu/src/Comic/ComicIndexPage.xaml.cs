@@ -59,9 +59,9 @@ namespace XXXiaoRenShu
 
         private void AppbarNextOnClick(object sender, EventArgs eventArgs)
         {
-            // Next is refused once CurrentPage times 24 exceeds the TotalCount from the last
-            // response. For example, 3 * 24 = 72 > 70.
-            if (xPageInfo.CurrentPage * xCountPerPage > xPageInfo.TotalCount)
+            // Next is refused once the current page times 24 reaches the TotalCount from the last
+            // response. For example, 3 * 24 = 72 >= 70.
+            if (xCurrentPage * xCountPerPage >= xPageInfo.TotalCount)
             {
                 MessageBox.Show("已到最后一页");
             }

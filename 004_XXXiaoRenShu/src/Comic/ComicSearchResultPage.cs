@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Common;
@@ -23,7 +24,7 @@ namespace XXXiaoRenShu.Comic
 
         private void OnLoaded(object sender, RoutedEventArgs routedEventArgs)
         {
-            xSearchKeyWord = NavigationContext.QueryString["searchkeyword"];
+            xSearchKeyWord = NavigationContext.QueryString["SearchKeyword"];
             // Coming back to this page with the same keyword and results already listed keeps
             // them; the title holds the keyword after the "搜索:" prefix.
             if (xSearchKeyWord == txbPageTitle.Text.Replace("搜索:", "") && stpResultPanel.Children.Count != 0)
@@ -100,17 +101,18 @@ namespace XXXiaoRenShu.Comic
         {
             string[] mContent = (obj as string).Split('|');
             ((App)Application.Current).BookDescription = mContent[2];
-            ((App)Application.Current).XrsBooksPaths = mContent[3].Split('$');
+            // Field 3 holds the chapter ids joined by '&'; each becomes its chapter path.
+            ((App)Application.Current).XrsBooksPaths = mContent[3].Split('&').Select(mChapterId => string.Format("/comic/{0}/list_{1}.html", xClickedBookId, mChapterId)).ToArray();
             Dispatcher.BeginInvoke(() =>
                                        {
                                            xPageHelper.UnlockPage();
                                            // The title is the text before the first '-', which
                                            // removes the status part; a title that itself contains
                                            // '-' is cut there too. The fifth field is appended to
-                                           // the site root as the preview address.
+                                           // the site root as the cover address.
                                            NavigationService.Navigate(
                                        new Uri(
-                                           string.Format("/Comic/ComicDetailPage.xaml?Id={0}&Title={1}&Preview={2}", xClickedBookId,xClickedBookTitle.Split(new string[]{"-","-"},StringSplitOptions.RemoveEmptyEntries)[0],"http://www.imanhua.com"+mContent[4]),
+                                           string.Format("/Comic/ComicDetailPage.xaml?BookId=/comic/{0}&Title={1}&CoverPath={2}&Downloaded=No", xClickedBookId,xClickedBookTitle.Split(new string[]{"-","-"},StringSplitOptions.RemoveEmptyEntries)[0],"http://www.imanhua.com"+mContent[4]),
                                            UriKind.RelativeOrAbsolute));
                                        }
                 );
