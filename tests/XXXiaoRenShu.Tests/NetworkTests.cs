@@ -17,8 +17,11 @@ public class NetworkTests
         var lApp = new App();
         var lTool = MessageHandlerTool.Instance;
         Assert.True(SpinWait.SpinUntil(() => lTool.ConnectStatu == "Validated", 10000), lTool.ConnectStatu);
+        xStartNotice = lTool.NoticeContent;
         return lApp;
     });
+
+    private static string xStartNotice;
 
     private readonly MessageHandlerTool xTool;
 
@@ -41,7 +44,7 @@ public class NetworkTests
     [Fact]
     public void Start_ValidatesTheDevice_AndShowsTheNotice()
     {
-        Assert.Equal(TestServer.Notice, xTool.NoticeContent);
+        Assert.Equal(TestServer.Notice, xStartNotice);
     }
 
     [Fact]
@@ -148,6 +151,23 @@ public class NetworkTests
         Assert.True(lReply.Task.Wait(10000));
         Assert.Equal("1:草船借箭;9001;/xrs/9001/01.jpg", ((string[])((object[])lReply.Task.Result)[1]).Single());
         Assert.False(xTool.SocketTool.IsMessagePendingFlag);
+    }
+
+    [Fact]
+    public void ServerClosesThenConnectionFails_ThenTheNextRequestReconnects()
+    {
+        TestServer.WhileDown(() =>
+        {
+            Assert.True(SpinWait.SpinUntil(() => xTool.ConnectStatu == "Closed", 10000), xTool.ConnectStatu);
+            // Closed: the tool sends nothing; the socket tool itself connects again, and fails.
+            xTool.SendMessage("ClientGetXiaoRenShuIndex:1|116");
+            Assert.False(xTool.SocketTool.IsMessagePendingFlag);
+            xTool.SocketTool.SendMessage("ClientGetXiaoRenShuIndex:1|116");
+            Assert.True(SpinWait.SpinUntil(() => xTool.ConnectStatu == "Disconnected", 10000), xTool.ConnectStatu);
+            Assert.Equal("链接服务器出错，请检查网络", xTool.NoticeContent);
+        });
+        var lReply = Ask("ServerXiaoRenShuIndex", "ClientGetXiaoRenShuIndex:1|116");
+        Assert.Equal("9001", ((string[])((object[])lReply)[1]).Single().Split(';')[1]);
     }
 
     [Fact]

@@ -64,6 +64,24 @@ internal static class TestServer
         }
     }
 
+    /// <summary>Stops the server (its connections close), runs aWhileDown, and starts it again.</summary>
+    public static void WhileDown(Action aWhileDown)
+    {
+        lock (xLock)
+        {
+            xServer.Dispose();
+            try
+            {
+                aWhileDown();
+            }
+            finally
+            {
+                xServer = Server.StubServer.Start(DataDir, Server.StubServer.SocketPort, 0);
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + xServer.HttpPort);
+            }
+        }
+    }
+
     public static byte[] Served(string aPath) => File.ReadAllBytes(Path.Combine(DataDir, "files", aPath.TrimStart('/')));
 
     private static void Write(string aPath, string aContent)
