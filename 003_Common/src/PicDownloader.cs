@@ -42,7 +42,7 @@ namespace Common
                 byte[] lContent = null;
                 try
                 {
-                    using (HttpWebResponse lResponse = (HttpWebResponse)lRequest.EndGetResponse(aResult))
+                    HttpWebResponse lResponse = (HttpWebResponse)lRequest.EndGetResponse(aResult);
                     using (Stream lStream = lResponse.GetResponseStream())
                     using (MemoryStream lMemoryStream = new MemoryStream())
                     {
