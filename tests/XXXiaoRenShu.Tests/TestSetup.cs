@@ -58,9 +58,7 @@ internal static class TestServer
             Write("files/Files/Images/701/7001/01.jpg", "comic page 1");
             Write("files/Files/Images/701/7001/02.png", "comic page 2 as png");
             Write("files/Files/Images/701/7002/01.jpg", "chapter 2 page 1");
-            xServer = Server.StubServer.Start(DataDir, Server.StubServer.SocketPort, 0);
-            // The picture hosts the code names stay as they are: the proxy leads them here.
-            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + xServer.HttpPort);
+            Start();
         }
     }
 
@@ -76,10 +74,16 @@ internal static class TestServer
             }
             finally
             {
-                xServer = Server.StubServer.Start(DataDir, Server.StubServer.SocketPort, 0);
-                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + xServer.HttpPort);
+                Start();
             }
         }
+    }
+
+    private static void Start()
+    {
+        xServer = Server.StubServer.Start(DataDir, Server.StubServer.SocketPort, 0);
+        // The picture hosts the code names stay as they are: the proxy leads them here.
+        WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + xServer.HttpPort);
     }
 
     public static byte[] Served(string aPath) => File.ReadAllBytes(Path.Combine(DataDir, "files", aPath.TrimStart('/')));
