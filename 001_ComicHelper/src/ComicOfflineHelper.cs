@@ -322,6 +322,7 @@ namespace ComicHelper
                 }
 
                 string mSavePath = xCOMICDIR + "/" + aBookId + "/" + Regex.Replace(aCoverPath, @"http://(\w|\W)*/(C|c)over/", "").Replace("/", "-");
+                bool mCoverDownloaded = true;
 
                 ////若不存在，下載圖片
                 if (!this.xFileStoreage.FileExists(mSavePath))
@@ -346,15 +347,19 @@ namespace ComicHelper
                                 this.DownloadComicPicErrorEvent();
                             }
 
+                            mCoverDownloaded = false;
                             mPicDownloadSync.Set();
 
                         });
 
                     mPicDownloadSync.WaitOne();
+                    mPicDownloadSync.Dispose();
                 }
 
+                // A failed cover keeps its path but is recorded as not downloaded, so no file is
+                // deleted for it later.
                 mComicDetailNode.SetAttributeValue("CoverPath", mSavePath);
-                mComicDetailNode.SetAttributeValue("CoverDownloaded", "Yes");
+                mComicDetailNode.SetAttributeValue("CoverDownloaded", mCoverDownloaded ? "Yes" : "No");
                 mComicNode.Add(mComicDetailNode);
 
                 mChapterNode = this.CreateChapterNode(aBookId, aChapterId, aChapterNo);
@@ -408,6 +413,7 @@ namespace ComicHelper
         private bool DownloadComicImage(string aId, string aChatperId, string[] aPicList, XElement aChapterNode, BackgroundWorker aBackgroundWorker)
         {
             bool mDownloaded;
+            bool mAllDownloaded = true;
 
             // One event serves every picture. Each iteration waits before starting the next, so
             // pages download one at a time and in list order.
@@ -428,6 +434,7 @@ namespace ComicHelper
                 // chapter node, and the caller marks the chapter Partial.
                 if (aBackgroundWorker != null && aBackgroundWorker.CancellationPending)
                 {
+                    mPicDownloadSync.Dispose();
                     return false;
                 }
 
@@ -450,6 +457,7 @@ namespace ComicHelper
                         // to GetPicFileStream.
                         mPicNode.Value = aDownloadedPath.Replace(xDOMAIN, "").Replace("/Files/Images/", "").Replace("/", "-");
                         this.SaveImageToDisk(mSavePath, mContentArray);
+                        mDownloaded = true;
 
                         mPicDownloadSync.Set();
                     },
@@ -467,10 +475,13 @@ namespace ComicHelper
                 mPicNode.SetAttributeValue("Number", i);
                 mPicNode.SetAttributeValue("Downloaded", mDownloaded ? 1 : 0);
                 aChapterNode.Add(mPicNode);
+                mAllDownloaded = mAllDownloaded && mDownloaded;
             }
 
-            aChapterNode.SetAttributeValue("Downloaded", "Yes");
-            return true;
+            // A page that failed leaves the chapter Partial.
+            aChapterNode.SetAttributeValue("Downloaded", mAllDownloaded ? "Yes" : "Partial");
+            mPicDownloadSync.Dispose();
+            return mAllDownloaded;
         }
 
         /// <summary>
@@ -550,7 +561,12 @@ namespace ComicHelper
 
             foreach (XElement item in mData)
             {
-                this.DeleteComicChapterNode(item);
+                // Each chapter goes on its own; the last one takes the cover, the book directory
+                // and the book node with it.
+                foreach (XElement mChapterNode in item.Elements().Skip(1).ToList())
+                {
+                    this.DeleteComicChapterNode(mChapterNode);
+                }
 
                 if (!item.Elements().Any())
                 {
@@ -594,10 +610,15 @@ namespace ComicHelper
             aChapterNode.Remove();
             this.DeleteImgNode(aChapterNode.Attribute("BookId").Value, aChapterNode.Attribute("ChapterId").Value);
             // A single remaining child means only Detail is left, so the last chapter is gone. The
-            // cover file, the book directory and the book node are then removed as well.
+            // cover file (when it was downloaded), the book directory and the book node are then
+            // removed as well.
             if (mBookNode.Elements().Count() == 1)
             {
-                this.xFileStoreage.DeleteFile(mBookNode.Elements().First().Attribute("CoverPath").Value);
+                if (mBookNode.Elements().First().Attribute("CoverDownloaded").Value == "Yes")
+                {
+                    this.xFileStoreage.DeleteFile(mBookNode.Elements().First().Attribute("CoverPath").Value);
+                }
+
                 this.xFileStoreage.DeleteDirectory("/OfflineDownload/Comic" + "/" + mBookNode.Attribute("BookId").Value);
                 mBookNode.Remove();
             }

@@ -172,8 +172,8 @@ namespace Common
         public void DownloadXRS(string aId, string[] aPicList, string aTitle, string aDescription, BackgroundWorker aBackgroundWorker = null)
         {
             var lXrsElement = CreateXiaoRenShuNode(aId, aTitle, aDescription);
-            // A cancelled download returns false. The pages fetched so far are still recorded and
-            // the book is marked Partial.
+            // A cancelled download, or one with a page that failed, returns false. The pages
+            // fetched so far are still recorded and the book is marked Partial.
             if (DownloadXRSImage(aId, aPicList, lXrsElement, aBackgroundWorker))
             {
                 lXrsElement.SetAttributeValue("Downloaded", "Yes");
@@ -230,6 +230,7 @@ namespace Common
             // either the success or the error callback sets it.
             using (AutoResetEvent mPicDownloadSync = new AutoResetEvent(false))
             {
+                bool lAllSaved = true;
                 if (!xFileStoreage.DirectoryExists(xXIAO_REN_SHU_DIR + "/" + aId))
                 {
                     xFileStoreage.CreateDirectory(xXIAO_REN_SHU_DIR + "/" + aId);
@@ -288,9 +289,11 @@ namespace Common
                     lImageNode.SetAttributeValue("Downloaded", lSaveResult? 1:0);
                     lImageNode.Value = aPicList[i];
                     aImageNode.Add(lImageNode);
+                    lAllSaved = lAllSaved && lSaveResult;
                 }
-                aImageNode.SetAttributeValue("Downloaded", "Yes");
-                return true;
+                // A page that failed leaves the book Partial.
+                aImageNode.SetAttributeValue("Downloaded", lAllSaved ? "Yes" : "Partial");
+                return lAllSaved;
             }
         }
         /// <summary>

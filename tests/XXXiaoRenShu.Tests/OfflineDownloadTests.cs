@@ -55,9 +55,12 @@ public class OfflineDownloadTests
         Assert.False(lFinished.Last());
         Assert.Equal(DownloadStateEnum.Partial, lHelper.CheckDownload("9002"));
 
-        // A page the server lacks is reported; a one-page book still has its preview.
+        // A page the server lacks is reported and leaves the book partly downloaded; a one-page
+        // book still has its preview.
         lHelper.DownloadXRS("9003", new[] { "/xrs/9003/01.jpg" }, "Missing", "");
         Assert.Equal(1, lErrors);
+        Assert.False(lFinished.Last());
+        Assert.Equal(DownloadStateEnum.Partial, lHelper.CheckDownload("9003"));
         Assert.Equal("xrs-9003-01.jpg", lHelper.GetXRSOffineModel("9003").PreviewImage);
 
         Assert.True(lHelper.DeleteXRSNode("9001"));
@@ -102,5 +105,24 @@ public class OfflineDownloadTests
         Assert.Null(lHelper.GetComicOffineModel("701"));
         using var lStore = IsolatedStorageFile.GetUserStoreForApplication();
         Assert.False(lStore.DirectoryExists("/OfflineDownload/Comic/701"));
+    }
+
+    [Fact]
+    public void ComicChapter_MissingPageAndCover_IsPartial_ThenTheWholeBookDeletes()
+    {
+        var lHelper = ComicOfflineHelper.Instance;
+        var lFinished = new List<bool>();
+        lHelper.DownloadedComicFinishEvent = lFinished.Add;
+        // The server has no cover for 702 and no second page of 7201.
+        const string lCover = "http://c5.contenthost.example/Files/Cover/702.jpg";
+        lHelper.DownloadComic("702", "7201", "1", new[] { "01.jpg", "02.jpg" }, "Comic2", "", lCover);
+        lHelper.DownloadComic("702", "7202", "2", new[] { "01.jpg" }, "Comic2", "", lCover);
+        Assert.Equal(new[] { false, true }, lFinished);
+        Assert.Equal(DownloadStateEnum.Partial, lHelper.CheckDownload("702", "7201"));
+
+        Assert.True(lHelper.DeleteComicBookNode("702"));
+        Assert.Null(lHelper.GetComicOffineModel("702"));
+        using var lStore = IsolatedStorageFile.GetUserStoreForApplication();
+        Assert.False(lStore.DirectoryExists("/OfflineDownload/Comic/702"));
     }
 }

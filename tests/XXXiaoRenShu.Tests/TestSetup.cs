@@ -58,6 +58,8 @@ internal static class TestServer
             Write("files/Files/Images/701/7001/01.jpg", "comic page 1");
             Write("files/Files/Images/701/7001/02.png", "comic page 2 as png");
             Write("files/Files/Images/701/7002/01.jpg", "chapter 2 page 1");
+            Write("files/Files/Images/702/7201/01.jpg", "comic 2 page 1");
+            Write("files/Files/Images/702/7202/01.jpg", "comic 2 chapter 2 page 1");
             Start();
         }
     }
