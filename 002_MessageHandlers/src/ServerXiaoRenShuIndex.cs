@@ -27,7 +27,8 @@ namespace MessageHandlers
             MessageBlockArray = mMessage.Split(splitFlag);
             string ResultIndex = MessageBlockArray[4];
             char[] subSplitFlag = new char[] { '$' };
-            string[] XiaoRenShuArray = ResultIndex.Split(subSplitFlag);
+            // An empty field 4 gives an empty list, not one empty entry.
+            string[] XiaoRenShuArray = ResultIndex.Split(subSplitFlag, StringSplitOptions.RemoveEmptyEntries);
             // The screen gets the full '|' fields, the '$'-separated list from field 4, and a
             // callback that requests one entry by ID under ClientGetXiaoRenShu.
             ObjectParameter = new object[] { MessageBlockArray, XiaoRenShuArray, new Action<string>(GetXiaoRenShu) };

@@ -129,8 +129,9 @@ namespace XXXiaoRenShu
 
         public void WriteExceptionMessage(Exception aExc)
         {
+            // Each crash is added to the end of the log, which the first one creates.
             using (IsolatedStorageFileStream fs = new IsolatedStorageFileStream("logger.txt"
-                , FileMode.CreateNew, ioProvider))
+                , FileMode.Append, ioProvider))
             {
                 string log = aExc.ToString();
                 // The exception's Length is appended directly after the exception text, with no

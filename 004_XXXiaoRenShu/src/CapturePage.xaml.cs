@@ -90,7 +90,8 @@ namespace XXXiaoRenShu
             // Gestures stay unbound while the popup is open, so the image cannot move and a second
             // tap cannot start another capture.
             this.UnBindImageGestureHandler();
-            var tempBmp = new WriteableBitmap(400, 400);
+            // The bitmap has the frame's size, 400 x 540.
+            var tempBmp = new WriteableBitmap(400, 540);
             // Frame corner in image coordinates. For example, a translate of (-60,100) gives
             // (100,40).
             var point = new Point { X = 40 - trans.X, Y = 140 - trans.Y };

@@ -115,14 +115,15 @@ namespace XXXiaoRenShu
                     // Each control is unsubscribed before its delete runs, so the removal handler
                     // cannot change Children while the loop is enumerating it. The panel is
                     // cleared once, after the loop.
-                    foreach (OfflineIndexControl mControl in wpnOfflineIndex.Children)
+                    // The panel may hold only the "none found" text when no download completed.
+                    foreach (OfflineIndexControl mControl in wpnOfflineIndex.Children.OfType<OfflineIndexControl>())
                     {
                         mControl.DeletedNodeEvent -= DeleteNodeFromList;
                         mControl.MniDeleteItemOnClick(null, null);
                     }
                     wpnOfflineIndex.Children.Clear();
                 }
-                else//comic
+                else if (pviTabs.SelectedIndex != 0)//comic
                 {
                     if (xComicDic.Count > 0)
                     {

@@ -121,20 +121,30 @@ namespace XXXiaoRenShu
         {
             if (MessageBox.Show("是否删除当前记录？", "", MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
             // The sender's type picks both the store the entry is deleted from and the panel it is
-            // removed from.
+            // removed from. The single deletes change memory only, so the profile is saved, and
+            // the tab's list is read again for the next page or tab change.
             if (sender is ProfileRecordControl)
             {
                 xXrsProfileHelper.DeletSingleRecord((sender as ProfileRecordControl).xId);
+                xXrsProfileHelper.UpdateProfileDoc();
+                mXrsRecords = xXrsProfileHelper.GetAllRecord();
+                xCurrentRecordCount = mXrsRecords.Count;
                 stpRecord.Children.Remove(sender as ProfileRecordControl);
             }
             if (sender is ComicProfileRecordControl)
             {
                 xComicProfileHelper.DeletSingleRecord((sender as ComicProfileRecordControl).xBookId);
+                xComicProfileHelper.UpdateProfileDoc();
+                mComicRecords = xComicProfileHelper.GetAllRecord();
+                xCurrentRecordCount = mComicRecords.Count;
                 stpComic.Children.Remove(sender as ComicProfileRecordControl);
             }
             if (sender is ComicIndexControl)
             {
                 xComicProfileHelper.DeletSingleFavo((sender as ComicIndexControl).xBookId);
+                xComicProfileHelper.UpdateProfileDoc();
+                xFavoRecords = xComicProfileHelper.GetAllFavo();
+                xCurrentRecordCount = xFavoRecords.Count;
                 wrpFavo.Children.Remove(sender as ComicIndexControl);
             }
         }
@@ -142,19 +152,23 @@ namespace XXXiaoRenShu
         private void ApplicationBarIconButtonDeleteClick(object sender, EventArgs e)
         {
             if (MessageBox.Show("确定删除所有阅读记录？", "", MessageBoxButton.OKCancel) != MessageBoxResult.OK) return;
-            // A tag other than the three known ones falls to default and changes nothing.
+            // A tag other than the three known ones falls to default and changes nothing. The
+            // tab's list is emptied with the store.
             switch ((pviTabs.SelectedItem as PivotItem).Tag.ToString())
             {
                 case "xrs":
                     xXrsProfileHelper.ClearRecrods();
+                    mXrsRecords.Clear();
                     stpRecord.Children.Clear();
                     break;
                 case "comic":
                     xComicProfileHelper.ClearRecrods();
+                    mComicRecords.Clear();
                     stpComic.Children.Clear();
                     break;
                 case "favo":
                     xComicProfileHelper.ClearFavorites();
+                    xFavoRecords.Clear();
                     wrpFavo.Children.Clear();
                     break;
                 default:

@@ -20,18 +20,22 @@ namespace XXXiaoRenShu
 
         /// <summary>
         /// Shows the current notice at once, then follows changes. The change callback updates the
-        /// text through the Dispatcher so it lands on the UI thread.
+        /// text through the Dispatcher so it lands on the UI thread. Loaded fires on every return
+        /// to this page, so the callback is removed before it is added.
         /// </summary>
         private void OnPageLoaded(object sender, EventArgs args)
         {
             this.btnAbout_NoticeContent.Text = MessageHandlerTool.Instance.NoticeContent;
-            MessageHandlerTool.Instance.NoticeChanged += (obj) =>
+            MessageHandlerTool.Instance.NoticeChanged -= this.OnNoticeChanged;
+            MessageHandlerTool.Instance.NoticeChanged += this.OnNoticeChanged;
+        }
+
+        private void OnNoticeChanged(string obj)
+        {
+            Dispatcher.BeginInvoke(() =>
             {
-                Dispatcher.BeginInvoke(() =>
-                {
-                    this.btnAbout_NoticeContent.Text = obj;
-                });
-            };
+                this.btnAbout_NoticeContent.Text = obj;
+            });
         }
 
         private void BtnAboutOnClick(object sender, RoutedEventArgs routedEventArgs)

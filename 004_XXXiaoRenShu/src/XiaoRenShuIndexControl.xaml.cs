@@ -139,7 +139,7 @@ namespace XXXiaoRenShu
 
             if (!this.xIsGoToXrsPage)
             {
-                xNavigateServic.Navigate(new Uri(string.Format("/XiaoRenShu/DetailPage.xaml?title={0}&id={1}", aTitle, aId), UriKind.Relative));
+                xNavigateServic.Navigate(new Uri(string.Format("/XiaoRenShu/DetailPage.xaml?title={0}&id={1}", Uri.EscapeDataString(aTitle), aId), UriKind.Relative));
                 return;
             }
             if (this.NavigateRequestEvent != null)

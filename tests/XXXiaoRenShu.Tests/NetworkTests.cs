@@ -59,6 +59,10 @@ public class NetworkTests
         Assert.Equal((20, 15, 2, 2), (lPageInfo.TotalCount, lPageInfo.CountPerPage, lPageInfo.CurrentPage, lPageInfo.TotalPage));
         Assert.Equal(5, lEntries.Length);
         Assert.Equal(new[] { "16:Book16", "116", "" }, lEntries[0].Split(';'));
+        // A reply without entries gives MainPage an empty list.
+        object lEmpty = null;
+        new ServerXiaoRenShuIndex("3|ServerXiaoRenShuIndex|0|15|", null, null, o => lEmpty = o, null).ResolveMessage(null);
+        Assert.Empty((string[])((object[])lEmpty)[1]);
     }
 
     [Fact]
@@ -185,10 +189,12 @@ public class NetworkTests
     public void CrashLog_HoldsTheExceptionAndTheUndecryptableLength()
     {
         xApp.Value.WriteExceptionMessage(new MyCrypteException(37, null));
+        // A second crash is logged after the first.
+        xApp.Value.WriteExceptionMessage(new InvalidOperationException("second"));
         using var lStore = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication();
         using var lReader = new StreamReader(lStore.OpenFile("logger.txt", FileMode.Open, FileAccess.Read));
         string lLog = lReader.ReadToEnd();
         Assert.StartsWith("Common.MyCrypteException", lLog);
-        Assert.EndsWith("37", lLog);
+        Assert.EndsWith("37System.InvalidOperationException: second", lLog);
     }
 }

@@ -129,7 +129,9 @@ namespace XXXiaoRenShu.Comic
 
         private void ScvChaptersOnManipulationCompleted(object sender, ManipulationCompletedEventArgs manipulationCompletedEventArgs)
         {
-            xMoveEndPoint = manipulationCompletedEventArgs.ManipulationOrigin;
+            // ManipulationOrigin is where the swipe began; the end adds the total translation.
+            xMoveEndPoint = new Point(manipulationCompletedEventArgs.ManipulationOrigin.X + manipulationCompletedEventArgs.TotalManipulation.Translation.X,
+                                      manipulationCompletedEventArgs.ManipulationOrigin.Y + manipulationCompletedEventArgs.TotalManipulation.Translation.Y);
             var aDirection = CheckHorizonMoveDirection(xMoveStartPoint, xMoveEndPoint);
             switch (aDirection)
             {
@@ -297,8 +299,8 @@ namespace XXXiaoRenShu.Comic
                         FilterBookIdFromUrl(xBookId.ToLower()),
                         xChapterId,
                         "True",
-                        txtTitle.Text,
-                        xClickedChapter,xCoverPath),
+                        Uri.EscapeDataString(txtTitle.Text),
+                        xClickedChapter,Uri.EscapeDataString(xCoverPath)),
                     UriKind.RelativeOrAbsolute));
         }
 
@@ -324,8 +326,8 @@ namespace XXXiaoRenShu.Comic
                                                    "/Comic/ComicDownloadPage.xaml?BookId={0}&ChapterId={1}&Title={2}&ChapterNo={3}&CoverPath={4}",
                                                    FilterBookIdFromUrl(xBookId),
                                                    xChapterId,
-                                                   txtTitle.Text,
-                                                   xClickedChapter,xCoverPath),
+                                                   Uri.EscapeDataString(txtTitle.Text),
+                                                   xClickedChapter,Uri.EscapeDataString(xCoverPath)),
                                                UriKind.RelativeOrAbsolute));
                                    });
         }
@@ -343,8 +345,8 @@ namespace XXXiaoRenShu.Comic
                                                    FilterBookIdFromUrl(xBookId),
                                                    xChapterId,
                                                    "Flag",
-                                                   txtTitle.Text,
-                                                   xClickedChapter,xCoverPath),
+                                                   Uri.EscapeDataString(txtTitle.Text),
+                                                   xClickedChapter,Uri.EscapeDataString(xCoverPath)),
                                                UriKind.RelativeOrAbsolute));
                                    });
         }
@@ -388,8 +390,13 @@ namespace XXXiaoRenShu.Comic
             // the id is cleared so this happens only once.
             if (!String.IsNullOrEmpty(GlobalHelper.DownloadedChapterId))
             {
+                // No button matches before Loaded builds the list, or when the chapter lies outside
+                // the window shown.
                 var aUi = wrpDownload.Children.FirstOrDefault(aUi1 => FilterChapterIdFromUrl((aUi1 as HyperlinkButton).Tag.ToString()) == GlobalHelper.DownloadedChapterId);
-                (aUi as HyperlinkButton).IsEnabled = false;
+                if (aUi != null)
+                {
+                    (aUi as HyperlinkButton).IsEnabled = false;
+                }
                 GlobalHelper.DownloadedChapterId = string.Empty;
             }
             base.OnNavigatedTo(e);

@@ -76,7 +76,10 @@ namespace XXXiaoRenShu.Comic
                 // Source is cleared and set again so the image shows the new content of the reused
                 // bitmap.
                 this.imgMain.Source = null;
-                this.xBitmapSource.SetSource(this.xComicOfflineHelper.GetPicFileStream(aSavedPath));
+                using (var mStream = this.xComicOfflineHelper.GetPicFileStream(aSavedPath))
+                {
+                    this.xBitmapSource.SetSource(mStream);
+                }
                 this.imgMain.Source = this.xBitmapSource;
                 this.txtSuccessCount.Text = this.xSuccessDownloadedCount.ToString();
             });
@@ -113,6 +116,12 @@ namespace XXXiaoRenShu.Comic
         {
             this.xBookId = NavigationContext.QueryString["BookId"];
             this.xChapterId = NavigationContext.QueryString["ChapterId"];
+            // Loaded fires again when the page is shown again: a run that is still going, or a
+            // chapter already stored in full, is not started again.
+            if (this.xWorker.IsBusy || this.xComicOfflineHelper.CheckDownload(this.xBookId, this.xChapterId) == DownloadStateEnum.Downloaded)
+            {
+                return;
+            }
             GlobalHelper.DownloadedChapterId = "";
             this.xTitle = NavigationContext.QueryString["Title"];
             this.xChapterNo = NavigationContext.QueryString["ChapterNo"];

@@ -44,7 +44,9 @@ namespace XXXiaoRenShu
                 xCategoryUrl = NavigationContext.QueryString["Url"];
                 xPageHelper.LockPage();
                 xMsgHandler.RegisterCallBack("ServerComicIndex",OnGetServerIndex);
-                // First client page: server page view.html with the value "0".
+                // First client page: server page view.html with the value "0". Loaded fires again
+                // on coming back, so the page counter starts over with it.
+                xCurrentPage = 1;
                 xMsgHandler.SendMessage(string.Format("ClientGetComicIndex:{0}view.html#best|{1}|24",xCategoryUrl,"0"));
             }
         }
@@ -125,6 +127,8 @@ namespace XXXiaoRenShu
         private void AppbarRefreshOnClick(object sender, EventArgs e)
         {
             xPageHelper.LockPage();
+            // Refresh shows the first page again.
+            xCurrentPage = 1;
            xMsgHandler.SendMessage(string.Format("ClientGetComicIndex:{0}view.html#best|{1}|24", xCategoryUrl, "0"));
         }
 

@@ -119,6 +119,8 @@ namespace XXXiaoRenShu
         private void AppbarRefreshOnClick(object sender, EventArgs e)
         {
             xPageHelper.LockPage();
+            // Refresh shows the first page again.
+            xCurrentPage = 1;
             xMsgHandler.SendMessage("ClientGetComicIndex:" + "/comic/japan/view.html#best|0|24");
         }
 
@@ -156,7 +158,7 @@ namespace XXXiaoRenShu
             }
             else
             {
-                NavigationService.Navigate(new Uri("/Comic/ComicSearchResultPage.xaml?SearchKeyword=" + txtSearchKey.Text, UriKind.RelativeOrAbsolute));
+                NavigationService.Navigate(new Uri("/Comic/ComicSearchResultPage.xaml?SearchKeyword=" + Uri.EscapeDataString(txtSearchKey.Text), UriKind.RelativeOrAbsolute));
             }
         }
 

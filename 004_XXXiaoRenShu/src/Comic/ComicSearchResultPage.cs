@@ -112,7 +112,7 @@ namespace XXXiaoRenShu.Comic
                                            // the site root as the cover address.
                                            NavigationService.Navigate(
                                        new Uri(
-                                           string.Format("/Comic/ComicDetailPage.xaml?BookId=/comic/{0}&Title={1}&CoverPath={2}&Downloaded=No", xClickedBookId,xClickedBookTitle.Split(new string[]{"-","-"},StringSplitOptions.RemoveEmptyEntries)[0],"http://www.imanhua.com"+mContent[4]),
+                                           string.Format("/Comic/ComicDetailPage.xaml?BookId=/comic/{0}&Title={1}&CoverPath={2}&Downloaded=No", xClickedBookId,Uri.EscapeDataString(xClickedBookTitle.Split(new string[]{"-","-"},StringSplitOptions.RemoveEmptyEntries)[0]),Uri.EscapeDataString("http://www.imanhua.com"+mContent[4])),
                                            UriKind.RelativeOrAbsolute));
                                        }
                 );

@@ -21,10 +21,13 @@ namespace XXXiaoRenShu.Comic
         #region Fields
 
         /// <summary>
-        /// Base for the next pinch delta, kept in [1, 2] by OnPinchDelta; each delta multiplies
-        /// onto the last stored value.
+        /// The scale last applied, kept in [1, 2] by OnPinchDelta.
         /// </summary>
         private double xInitialScale = 1;
+        /// <summary>
+        /// The scale when the pinch started; DistanceRatio is measured from that moment.
+        /// </summary>
+        private double xPinchStartScale = 1;
         private int xCurrentPicIndex;
         private int xOriginalWith = 480;
         private int xOriginalHeight = 700;
@@ -157,12 +160,16 @@ namespace XXXiaoRenShu.Comic
             // menu and re-attaches both.
             UnBindImageGestureHandler();
             imgMain.Tap -= NextComicPage;
-            imgMain.Tap += (o, args) =>
+            // The closing handler removes itself, so later taps only turn pages.
+            EventHandler<System.Windows.Input.GestureEventArgs> mCloseMenu = null;
+            mCloseMenu = (o, args) =>
                               {
+                                  imgMain.Tap -= mCloseMenu;
                                   ComicMenu.Visibility = Visibility.Collapsed;
                                   imgMain.Tap += NextComicPage;
                                   BindImageGestureHandler();
                               };
+            imgMain.Tap += mCloseMenu;
             ComicMenu.Visibility = Visibility.Visible;
         }
         #region 漫画图片
@@ -203,7 +210,8 @@ namespace XXXiaoRenShu.Comic
                     }
                     else
                     {
-                        xBitmap = null;
+                        // A missing page shows nothing; the shared bitmap stays for the next page.
+                        imgMain.Source = null;
                     }
                 }
             }
@@ -221,6 +229,8 @@ namespace XXXiaoRenShu.Comic
                 {
                     stream.CopyTo(mMemoryStream);
                 }
+                // CopyTo leaves the position at the end; the bitmap reads from the start.
+                mMemoryStream.Seek(0, SeekOrigin.Begin);
                 Dispatcher.BeginInvoke(() =>
                 {
                     xBitmap.SetSource(mMemoryStream);
@@ -288,11 +298,17 @@ namespace XXXiaoRenShu.Comic
 
         private void UnBindImageGestureHandler()
         {
+            gslImgGstListener.PinchStarted -= OnPinchStarted;
             gslImgGstListener.PinchDelta -= OnPinchDelta;
         }
 
+        /// <summary>
+        /// Unbinds first, so a second Loaded (back from the capture page) binds each handler once.
+        /// </summary>
         private void BindImageGestureHandler()
         {
+            UnBindImageGestureHandler();
+            gslImgGstListener.PinchStarted += OnPinchStarted;
             gslImgGstListener.PinchDelta += OnPinchDelta;
         }
 
@@ -300,11 +316,16 @@ namespace XXXiaoRenShu.Comic
 
         #region 画布手势操作
 
+        private void OnPinchStarted(object sender, PinchStartedGestureEventArgs e)
+        {
+            xPinchStartScale = xInitialScale;
+        }
+
         private void OnPinchDelta(object sender, PinchGestureEventArgs e)
         {
             // The scale is kept in [1, 2] and the displayed size is 0.8 of the base size times the
             // scale. In portrait, a width of 480 gives 384 at scale 1 and 768 at scale 2.
-            double scale = xInitialScale * e.DistanceRatio;
+            double scale = xPinchStartScale * e.DistanceRatio;
             if (scale < 1)
             {
                 scale = 1;
@@ -342,7 +363,8 @@ namespace XXXiaoRenShu.Comic
             mPrompt.Completed +=
                 (o, args) =>
                 {
-                    if (args.PopUpResult == PopUpResult.Ok)
+                    // A page whose picture is missing has no source and nothing to save.
+                    if (args.PopUpResult == PopUpResult.Ok && imgMain.Source != null)
                     {
                         MediaLibrary mLib = new MediaLibrary();
                         WriteableBitmap mWriteableBitmap = new WriteableBitmap(imgMain.Source as BitmapSource);
@@ -429,7 +451,7 @@ namespace XXXiaoRenShu.Comic
                                         new Uri(
                                             string.Format(
                                                     "/Comic/ComicWatchPage.xaml?BookId={0}&ChapterId={1}&Downloaded={2}&Title={3}&ChapterNo={4}&CoverPath={5}",
-                                                    xBookId, xChapterId, "Flag", xTitle, xChapterNumber, xCoverPath),
+                                                    xBookId, xChapterId, "Flag", Uri.EscapeDataString(xTitle), xChapterNumber, Uri.EscapeDataString(xCoverPath)),
                                             UriKind.RelativeOrAbsolute));
                                        });
         }
@@ -443,13 +465,18 @@ namespace XXXiaoRenShu.Comic
             // leaving the page.
             xComicProfileHelper.UpdateProfileDoc();
             imgMain.Source = null;
-            // When the target is another watch page, i.e. a chapter switch, a back-stack entry is
-            // removed.
+            base.OnNavigatingFrom(e);
+        }
+
+        protected override void OnNavigatedFrom(NavigationEventArgs e)
+        {
+            // When the target is another watch page, i.e. a chapter switch, this page, now on top
+            // of the back stack, is removed from it.
             if (e.Uri.ToString().Contains("ComicWatchPage.xaml"))
             {
                 ((App)Application.Current).RootFrame.RemoveBackEntry();
             }
-            base.OnNavigatingFrom(e);
+            base.OnNavigatedFrom(e);
         }
         private void MenuItem_Click_1(object sender, RoutedEventArgs e)
         {

@@ -117,8 +117,8 @@ namespace XXXiaoRenShu.UserControls
                         // Downloaded=No marks an online book, unlike "True" from the offline
                         // control.
                         xNavigate.Navigate(new Uri(string.Format("/Comic/ComicDetailPage.xaml?BookId={0}&Title={1}&CoverPath={2}&Downloaded={3}",
-                                xBookId, txbTitle.Text,
-                                xPreviewUrl, "No"), UriKind.RelativeOrAbsolute));
+                                xBookId, Uri.EscapeDataString(txbTitle.Text),
+                                Uri.EscapeDataString(xPreviewUrl), "No"), UriKind.RelativeOrAbsolute));
                     }
                         );
         }

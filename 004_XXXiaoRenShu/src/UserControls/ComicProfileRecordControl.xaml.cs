@@ -91,6 +91,7 @@ namespace XXXiaoRenShu.UserControls
             (Application.Current as App).ComicPagesPath = aArray.ToArray();
 
             // On this path Downloaded is true, and Title and CoverPath are passed empty.
+            xMessagePrompt.Hide();
             xNavigator.Navigate(new Uri(String.Format("/Comic/ComicWatchPage.xaml?BookId={0}&ChapterId={1}&Downloaded={2}&Title={3}&ChapterNo={4}&CoverPath={5}", xBookId, xChapterId, true, "", xChapterNo, ""), UriKind.Relative));
         }
 
@@ -162,17 +163,19 @@ namespace XXXiaoRenShu.UserControls
                                            // paths are already stored on the App when the watch
                                            // page opens.
                                            xPageHelper.UnlockPage();
+                                           xMessagePrompt.Hide();
                                            xNavigator.Navigate(new Uri(
                                                                    "/Comic/ComicWatchPage.xaml?BookId=" +
                                                                    xComicNode.Attribute("BookId").Value + @"&" +
                                                                    "ChapterId=" +
                                                                    xComicNode.Attribute("ChapterId").Value + @"&" +
                                                                    "Downloaded=" + "Flag" + "&" +
-                                                                   "Title=" + xComicNode.Attribute("Title").Value + "&" +
+                                                                   "Title=" + Uri.EscapeDataString(xComicNode.Attribute("Title").Value) + "&" +
                                                                    "ChapterNo=" +
                                                                    xComicNode.Attribute("ChapterNo").Value + "&" +
                                                                    "Record=" + xComicNode.Value + "&" +
-                                                                   "CoverPath=" + xComicNode.Attribute("CoverPath").Value,
+                                                                   // A record saved without CoverPath passes it empty.
+                                                                   "CoverPath=" + Uri.EscapeDataString((string)xComicNode.Attribute("CoverPath") ?? string.Empty),
                                                                    UriKind.Relative));
                                        });
         }

@@ -43,6 +43,8 @@ namespace XXXiaoRenShu.UserControls
                 if (!int.TryParse(txtPageNumber.Text, out pageIndex))
                 {
                     MessageBox.Show("输入的不是有效数字");
+                    // A failed parse leaves 0, which would read as page 0.
+                    pageIndex = -1;
                 }
             }
 

@@ -78,7 +78,7 @@ namespace XXXiaoRenShu.UserControls
                 // DetailPage reads the picture paths and description from App, so both must be set
                 // before this navigation.
                 xNavigateServic.Navigate(new Uri(string.Format("/XiaoRenShu/DetailPage.xaml?title={0}&id={1}",
-                    xXiaoRenShuOfflineModel.Title, xXiaoRenShuOfflineModel.Id), UriKind.Relative));
+                    Uri.EscapeDataString(xXiaoRenShuOfflineModel.Title), xXiaoRenShuOfflineModel.Id), UriKind.Relative));
             }
         }
     }

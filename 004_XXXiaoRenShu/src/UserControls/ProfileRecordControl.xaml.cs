@@ -81,7 +81,7 @@ namespace XXXiaoRenShu.UserControls
         {
          // Resumes at the page after the one recorded, so "12" opens page 13. A non-numeric record
          // throws here.
-         aNavigator.Navigate(new Uri(string.Format("/XiaoRenShu/XiaoRenShuPage.xaml?downloaded={0}&id={1}&page={2}&title={3}",aIsDownloaded,xId,int.Parse(xRecord)+1,txbTitle.Text), UriKind.Relative));
+         aNavigator.Navigate(new Uri(string.Format("/XiaoRenShu/XiaoRenShuPage.xaml?downloaded={0}&id={1}&page={2}&title={3}",aIsDownloaded,xId,int.Parse(xRecord)+1,Uri.EscapeDataString(txbTitle.Text)), UriKind.Relative));
         }
     }
 }

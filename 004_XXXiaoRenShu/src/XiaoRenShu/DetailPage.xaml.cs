@@ -34,7 +34,7 @@ namespace XXXiaoRenShu
         {
             this.NavigationService.Navigate(
                 new Uri(
-                    string.Format("/XiaoRenShu/DownloadPage.xaml?Domain={0}&Id={1}&Title={2}", this.xDomain, this.xId, this.txtTitle.Text),
+                    string.Format("/XiaoRenShu/DownloadPage.xaml?Domain={0}&Id={1}&Title={2}", this.xDomain, this.xId, Uri.EscapeDataString(this.txtTitle.Text)),
                     UriKind.RelativeOrAbsolute));
         }
 
@@ -138,7 +138,7 @@ namespace XXXiaoRenShu
                     "/XiaoRenShu/XiaoRenShuPage.xaml?downloaded={0}&id={1}&title={2}",
                     !this.btnDownload.IsEnabled,
                     this.xId,
-                    this.txtTitle.Text);
+                    Uri.EscapeDataString(this.txtTitle.Text));
             }
             else
             {
@@ -147,7 +147,7 @@ namespace XXXiaoRenShu
                     !this.btnDownload.IsEnabled,
                     this.xId,
                     (sender as HyperlinkButton).Tag,
-                    this.txtTitle.Text);
+                    Uri.EscapeDataString(this.txtTitle.Text));
             }
             this.NavigationService.Navigate(new Uri(url, UriKind.RelativeOrAbsolute));
         }

@@ -64,7 +64,10 @@ namespace XXXiaoRenShu
                                                         {
                                                             txbDownloadedCount.Text = xCurrentDownloaded.ToString();
                                                             txtSuccessCount.Text = xSuccess.ToString();
-                                                            xCurrentImage.SetSource(xOfflineHelper.GetPicFileStream(aPath));
+                                                            using (var aStream = xOfflineHelper.GetPicFileStream(aPath))
+                                                            {
+                                                                xCurrentImage.SetSource(aStream);
+                                                            }
                                                             imgPreview.Source = xCurrentImage;
                                                        }),aImagePath);
         }
@@ -124,6 +127,12 @@ namespace XXXiaoRenShu
             {
                 xId = NavigationContext.QueryString["Id"];
                 xTitle = NavigationContext.QueryString["Title"];
+                // Loaded fires again when the page is shown again: a run that is still going, or a
+                // book already stored in full, is not started again.
+                if (xBackgroundWorker.IsBusy || xOfflineHelper.CheckDownload(xId) == DownloadStateEnum.Downloaded)
+                {
+                    return;
+                }
                 txbTotalCount.Text = xPathList.Length.ToString();
                 xBackgroundWorker.RunWorkerAsync();
             }

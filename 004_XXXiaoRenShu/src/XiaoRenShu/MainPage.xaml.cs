@@ -65,8 +65,8 @@ namespace XXXiaoRenShu
                     pageInfo.TotalCount = int.Parse(dataFromServer[2]);
                     pageInfo.CountPerPage = int.Parse(dataFromServer[3]);
                     // The page number comes from the number before ':' in the first entry. With 16
-                    // and 15 per page, 16/15+1 = 2. An empty entry list throws here.
-                    pageInfo.CurrentPage = (int.Parse(indexs[0].Split(':')[0]) / pageInfo.CountPerPage) + 1;
+                    // and 15 per page, 16/15+1 = 2. An empty entry list is page 1.
+                    pageInfo.CurrentPage = indexs.Length == 0 ? 1 : (int.Parse(indexs[0].Split(':')[0]) / pageInfo.CountPerPage) + 1;
                     // Results land in whichever panel is current when the reply arrives.
                     xPageInfoDic[DisplayZone.Name] = pageInfo;
                     DisplayPageInfo(pageInfo);

@@ -32,17 +32,20 @@ namespace XXXiaoRenShu
                 txtSearchResult.Text = "抱歉，没有找到您想要的信息！";
             else
                 txtSearchResult.Text = string.Format("共找到{0}个结果", mResults.Length);
-            DisplayResult(mResults);
+            // NoResult comes with one empty record, which is not a result.
+            if (mTmpString != "NoResult")
+                DisplayResult(mResults);
         }
 
         /// <summary>
         /// Stops at the first record with fewer than three fields. Controls already added stay on
-        /// the page.
+        /// the page. Loaded fires again on coming back, so the panel is emptied first.
         /// </summary>
         private void DisplayResult(string[] mResults)
         {
             var mTmpArray = new string[3];
             XiaoRenShuIndexControl mTmpControl = null;
+            stpResultZone.Children.Clear();
             for (var i = 0; i < mResults.Length; i++)
             {
                 mTmpArray = mResults[i].Split(';');
@@ -50,6 +53,7 @@ namespace XXXiaoRenShu
                 {
                     Dispatcher.BeginInvoke(
                         () => { MessageBox.Show("搜索结果错误！"); });
+                    IsEnabled = true;
                     return;
                 }
 

@@ -115,10 +115,11 @@ namespace XXXiaoRenShu
             }
 
             //如果在小人书手机中没有找到页码则默认跳转到第一页开始
-            if (NavigationContext.QueryString.ContainsKey("page") && int.TryParse(NavigationContext.QueryString["page"], out xCurrentPicIndex))
+            if (NavigationContext.QueryString.ContainsKey("page") && int.TryParse(NavigationContext.QueryString["page"], out xCurrentPicIndex)
+                && xCurrentPicIndex >= 1 && xCurrentPicIndex <= xXiaoRenShuPaths.Length)
             {
-                // "page" is one-based, e.g. page=5 shows index 4. A failed parse leaves
-                // xCurrentPicIndex at 0, which matches BindBitmapImage(0).
+                // "page" is one-based, e.g. page=5 shows index 4. A failed parse or a page outside
+                // the book opens the first page, and BindBitmapImage(0) resets xCurrentPicIndex.
                 JumpToPage(xCurrentPicIndex);
             }
             else
@@ -144,7 +145,9 @@ namespace XXXiaoRenShu
 
         private void mainImage_ManipulationCompleted(object sender, ManipulationCompletedEventArgs e)
         {
-            xMoveStopPoint = e.ManipulationOrigin;
+            // ManipulationOrigin is where the swipe began; the stop point adds the total translation.
+            xMoveStopPoint = new Point(e.ManipulationOrigin.X + e.TotalManipulation.Translation.X,
+                                       e.ManipulationOrigin.Y + e.TotalManipulation.Translation.Y);
             // A stop point not strictly right of the start counts as Left, so a swipe with no
             // horizontal travel turns to the next page.
             MoveDirection aDirection = CheckHorizonMoveDirection(xMoveStartPoint, xMoveStopPoint);
@@ -264,7 +267,8 @@ namespace XXXiaoRenShu
             getAlbumName.IsCancelVisible = true;
             getAlbumName.Completed += (o, args) =>
             {
-                if (args.PopUpResult == PopUpResult.Ok)
+                // A page whose picture is missing has no source and nothing to save.
+                if (args.PopUpResult == PopUpResult.Ok && mainImage.Source != null)
                 {
                     MediaLibrary mediaLibrary = new MediaLibrary();
                     var aBitmap = new WriteableBitmap(mainImage.Source as BitmapSource);
@@ -276,8 +280,8 @@ namespace XXXiaoRenShu
                     mediaLibrary.SavePicture(args.Result, stream);
                     stream.Close();
                     MessageBox.Show("保存成功");
-                    BindImageManipulationHandler();
                 }
+                BindImageManipulationHandler();
             };
             getAlbumName.Show();
         }
@@ -290,10 +294,10 @@ namespace XXXiaoRenShu
             JumpToControl aJumpToControl = new JumpToControl(this.xXiaoRenShuPaths.Length, this.xCurrentPicIndex);
             aJumpToControl.JumpTrigger += (x) =>
             {
+                // JumpToPage keeps xCurrentPicIndex when x is outside the book.
                 if (x != -1)
                 {
-                    this.xCurrentPicIndex = x;
-                    JumpToPage(xCurrentPicIndex);
+                    JumpToPage(x);
                 }
                 this.BindImageManipulationHandler();
             };
