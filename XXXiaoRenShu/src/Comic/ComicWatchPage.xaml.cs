@@ -16,7 +16,7 @@ using XXXiaoRenShu.UserControls;
 
 namespace XXXiaoRenShu.Comic
 {
-    public partial class ComicWatchPagexaml
+    public partial class ComicWatchPage
     {
         #region Fields
 
@@ -55,7 +55,7 @@ namespace XXXiaoRenShu.Comic
         /// The 480 x 703 size set here matches the image and scroller in the XAML and is the base
         /// size for pinch zoom, replacing the field initialiser's height of 700.
         /// </summary>
-        public ComicWatchPagexaml()
+        public ComicWatchPage()
         {
             InitializeComponent();
             gslImgGstListener = new GestureListener();
