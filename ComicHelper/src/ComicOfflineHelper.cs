@@ -193,21 +193,21 @@ namespace ComicHelper
                     ComicChapterOfflineModel mComicChapterModel = new ComicChapterOfflineModel();
                     XElement mThisChapterNode = mChapterNodeDetail.First();
 
-                    // Any state text other than Yes or Partial counts as None. A missing attribute
-                    // throws.
+                    // Any state text other than Yes or Partial counts as NotDownload. A missing
+                    // attribute throws.
                     switch (mThisChapterNode.Attribute("Downloaded").Value)
                     {
                         case "Yes":
-                            mComicChapterModel.DownloadState = DownloadStateEnum.Full;
+                            mComicChapterModel.DownloadState = DownloadStateEnum.Downloaded;
                             break;
                         case "No":
-                            mComicChapterModel.DownloadState = DownloadStateEnum.None;
+                            mComicChapterModel.DownloadState = DownloadStateEnum.NotDownload;
                             break;
                         case "Partial":
-                            mComicChapterModel.DownloadState = DownloadStateEnum.Partial;
+                            mComicChapterModel.DownloadState = DownloadStateEnum.PartialDownload;
                             break;
                         default:
-                            mComicChapterModel.DownloadState = DownloadStateEnum.None;
+                            mComicChapterModel.DownloadState = DownloadStateEnum.NotDownload;
                             break;
                     }
 
@@ -517,13 +517,13 @@ namespace ComicHelper
         public DownloadStateEnum CheckDownload(string aId, string aChapterId)
         {
             // This reads the cached dictionary, not the XML, so it reflects the last rebuild.
-            // Unknown books or chapters report None.
+            // Unknown books or chapters report NotDownload.
             if (this.xComicModelDic.ContainsKey(aId) && this.xComicModelDic[aId].Chapters.ContainsKey(aChapterId))
             {
                 return this.xComicModelDic[aId].Chapters[aChapterId].DownloadState;
             }
 
-            return DownloadStateEnum.None;
+            return DownloadStateEnum.NotDownload;
         }
 
         /// <summary>
@@ -735,16 +735,16 @@ namespace ComicHelper
                 switch (item.Attribute("Downloaded").Value)
                 {
                     case "Yes":
-                        mComicChatperModel.DownloadState = DownloadStateEnum.Full;
+                        mComicChatperModel.DownloadState = DownloadStateEnum.Downloaded;
                         break;
                     case "No":
-                        mComicChatperModel.DownloadState = DownloadStateEnum.None;
+                        mComicChatperModel.DownloadState = DownloadStateEnum.NotDownload;
                         break;
                     case "Partial":
-                        mComicChatperModel.DownloadState = DownloadStateEnum.Partial;
+                        mComicChatperModel.DownloadState = DownloadStateEnum.PartialDownload;
                         break;
                     default:
-                        mComicChatperModel.DownloadState = DownloadStateEnum.None;
+                        mComicChatperModel.DownloadState = DownloadStateEnum.NotDownload;
                         break;
                 }
 

@@ -79,7 +79,7 @@ namespace XXXiaoRenShu
                 var mNodeControl = new OfflineIndexControl(valuePair.Value, NavigationService);
                 // Only completed downloads get a tile. Insert(0) puts them in the reverse of
                 // dictionary order.
-                if (valuePair.Value.DownloadState == DownloadStateEnum.Completed)
+                if (valuePair.Value.DownloadState == DownloadStateEnum.Downloaded)
                 {
                     mNodeControl.Margin = new Thickness(0, 5, 5, 0);
                     mNodeControl.DeletedNodeEvent += DeleteNodeFromList;

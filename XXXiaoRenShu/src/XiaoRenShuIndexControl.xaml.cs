@@ -174,13 +174,13 @@ namespace XXXiaoRenShu
         }
 
         /// <summary>
-        /// Looks up this control's BookId. Returns the model only when its state is Completed,
+        /// Looks up this control's BookId. Returns the model only when its state is Downloaded,
         /// otherwise null so the caller fetches from the server.
         /// </summary>
         public XiaoRenShuOfflineModel CheckIfDownloaded(string aId)
         {
             XiaoRenShuOfflineModel xresult = xOfflineHelper.GetXRSOffineModel(this.BookId);
-            if (xresult != null && xresult.DownloadState == DownloadStateEnum.Completed)
+            if (xresult != null && xresult.DownloadState == DownloadStateEnum.Downloaded)
             {
                 return xresult;
             }

@@ -53,14 +53,14 @@ public class OfflineDownloadTests
         // Cancelled before the first page: the book is kept as partly downloaded.
         lHelper.DownloadXRS("9002", lPages, "Cancelled", "", CancelledWorker());
         Assert.False(lFinished.Last());
-        Assert.Equal(DownloadStateEnum.Partial, lHelper.CheckDownload("9002"));
+        Assert.Equal(DownloadStateEnum.PartialDownload, lHelper.CheckDownload("9002"));
 
         // A page the server lacks is reported and leaves the book partly downloaded; a one-page
         // book still has its preview.
         lHelper.DownloadXRS("9003", new[] { "/xrs/9003/01.jpg" }, "Missing", "");
         Assert.Equal(1, lErrors);
         Assert.False(lFinished.Last());
-        Assert.Equal(DownloadStateEnum.Partial, lHelper.CheckDownload("9003"));
+        Assert.Equal(DownloadStateEnum.PartialDownload, lHelper.CheckDownload("9003"));
         Assert.Equal("xrs-9003-01.jpg", lHelper.GetXRSOffineModel("9003").PreviewImage);
 
         Assert.True(lHelper.DeleteXRSNode("9001"));
@@ -93,7 +93,7 @@ public class OfflineDownloadTests
 
         // Cancel, then download the same chapter again: one chapter, downloaded.
         lHelper.DownloadComic("701", "7002", "2", new[] { "01.jpg" }, "海边的少年", "示例漫画", lCover, CancelledWorker());
-        Assert.Equal(DownloadStateEnum.Partial, lHelper.CheckDownload("701", "7002"));
+        Assert.Equal(DownloadStateEnum.PartialDownload, lHelper.CheckDownload("701", "7002"));
         lHelper.DownloadComic("701", "7002", "2", new[] { "01.jpg" }, "海边的少年", "示例漫画", lCover);
         Assert.Equal(new[] { "7001", "7002" }, lHelper.GetComicDownloadedIndex()["701"].Chapters.Keys);
         Assert.Equal(DownloadStateEnum.Downloaded, lHelper.CheckDownload("701", "7002"));
@@ -118,7 +118,7 @@ public class OfflineDownloadTests
         lHelper.DownloadComic("702", "7201", "1", new[] { "01.jpg", "02.jpg" }, "Comic2", "", lCover);
         lHelper.DownloadComic("702", "7202", "2", new[] { "01.jpg" }, "Comic2", "", lCover);
         Assert.Equal(new[] { false, true }, lFinished);
-        Assert.Equal(DownloadStateEnum.Partial, lHelper.CheckDownload("702", "7201"));
+        Assert.Equal(DownloadStateEnum.PartialDownload, lHelper.CheckDownload("702", "7201"));
 
         Assert.True(lHelper.DeleteComicBookNode("702"));
         Assert.Null(lHelper.GetComicOffineModel("702"));

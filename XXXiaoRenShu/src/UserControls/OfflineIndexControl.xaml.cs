@@ -57,7 +57,7 @@ namespace XXXiaoRenShu.UserControls
         private void OfflineIndexControl_Tap(object sender, System.Windows.Input.GestureEventArgs e)
         {
             // Only completed downloads open. Taps on partial or failed downloads do nothing.
-            if (this.xXiaoRenShuOfflineModel != null && this.xXiaoRenShuOfflineModel.DownloadState ==DownloadStateEnum.Completed)
+            if (this.xXiaoRenShuOfflineModel != null && this.xXiaoRenShuOfflineModel.DownloadState ==DownloadStateEnum.Downloaded)
             {
                 (System.Windows.Application.Current as App).BookDescription = this.xXiaoRenShuOfflineModel.Description;
 

@@ -57,11 +57,11 @@ namespace XXXiaoRenShu
 					this.btnDownload.Content = "已下载";
 					this.btnDownload.IsEnabled = false;
 					break;
-                case DownloadStateEnum.NoDownloaded:
+                case DownloadStateEnum.NotDownload:
 					this.btnDownload.Content = "下载";
 					this.btnDownload.IsEnabled = true;
 					break;
-				case DownloadStateEnum.Downloading:
+				case DownloadStateEnum.PartialDownload:
 					this.btnDownload.Content = "未下完";
 					this.btnDownload.IsEnabled = true;
 					break;
