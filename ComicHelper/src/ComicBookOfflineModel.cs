@@ -9,7 +9,7 @@ namespace ComicHelper
     {
         public string Title { get; set; }
         public string BookId { get; set; }
-        private Dictionary<string, ComicChapterOfflineModel> xChapters { get; set; }
+        private Dictionary<string, ComicChapterOfflineModel> xChapters;
         public string Description { get; set; }
         public string PreviewImage { get; set; }
         public Dictionary<string, ComicChapterOfflineModel> Chapters

@@ -68,7 +68,7 @@ namespace ComicHelper
         /// <summary>
         /// Prevents a default instance of the <see cref="ComicOfflineHelper" /> class from being created.
         /// </summary>
-        private ComicOfflineHelper() : base("/OfflineDownload/Comic")
+        private ComicOfflineHelper() : base(xCOMICDIR)
         {
             if (!this.xFileStoreage.DirectoryExists(xCOMICDIR))
             {
@@ -161,7 +161,7 @@ namespace ComicHelper
                 mResultComicModel.Title = item.Attribute("Title").Value;
                 mResultComicModel.BookId = item.Attribute("BookId").Value;
                 XElement mComicDetailNode = (XElement)item.FirstNode;
-                mResultComicModel.Description = mComicDetailNode != null ? mComicDetailNode.Value.ToString() : string.Empty;
+                mResultComicModel.Description = mComicDetailNode != null ? mComicDetailNode.Value : string.Empty;
                 mResultComicModel.PreviewImage = mComicDetailNode.Attribute("CoverPath").Value;
                 // Chapters is null, not empty, for a book without chapter nodes.
                 mResultComicModel.Chapters = this.GetComicChapterList(item);
@@ -330,14 +330,11 @@ namespace ComicHelper
                     // The cover download blocks here until a callback fires. Both the success and
                     // the error callback call Set, otherwise WaitOne would never return.
                     AutoResetEvent mPicDownloadSync = new AutoResetEvent(false);
-                    byte[] mContentArray = new byte[0];
                     PicDownloader.DownloadPic(
                         aCoverPath,
                         (e) =>
                         {
-                            mContentArray = new byte[e.Length];
-                            mContentArray = e;
-                            this.SaveImageToDisk(mSavePath, mContentArray);
+                            this.SaveImageToDisk(mSavePath, e);
                             mPicDownloadSync.Set();
                         },
                         () =>
@@ -446,8 +443,6 @@ namespace ComicHelper
                     mPicAddress,
                     (e, aDownloadedPath) =>
                     {
-                        byte[] mContentArray = new byte[e.Length];
-                        mContentArray = e;
                         // The local name drops the domain and "/Files/Images/" and turns the
                         // remaining slashes into dashes. For example,
                         // ".../Files/Images/7/3/p1.jpg" becomes "7-3-p1.jpg" inside the
@@ -456,7 +451,7 @@ namespace ComicHelper
                         // The node keeps the same flat name, so it can later be passed unchanged
                         // to GetPicFileStream.
                         mPicNode.Value = aDownloadedPath.Replace(xDOMAIN, "").Replace("/Files/Images/", "").Replace("/", "-");
-                        this.SaveImageToDisk(mSavePath, mContentArray);
+                        this.SaveImageToDisk(mSavePath, e);
                         mDownloaded = true;
 
                         mPicDownloadSync.Set();
@@ -533,8 +528,8 @@ namespace ComicHelper
         /// <returns>return 漫畫資料</returns>
         public ComicBookOfflineModel GetComicOffineModel(string aBookId)
         {
-            ComicBookOfflineModel mResultModel = new ComicBookOfflineModel();
-             
+            ComicBookOfflineModel mResultModel;
+
             if (this.xComicModelDic.ContainsKey(aBookId))
             {
                 // The cached model itself is returned, not a copy. The result is null when the
@@ -619,7 +614,7 @@ namespace ComicHelper
                     this.xFileStoreage.DeleteFile(mBookNode.Elements().First().Attribute("CoverPath").Value);
                 }
 
-                this.xFileStoreage.DeleteDirectory("/OfflineDownload/Comic" + "/" + mBookNode.Attribute("BookId").Value);
+                this.xFileStoreage.DeleteDirectory(xCOMICDIR + "/" + mBookNode.Attribute("BookId").Value);
                 mBookNode.Remove();
             }
 

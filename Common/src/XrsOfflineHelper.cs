@@ -97,8 +97,7 @@ namespace Common
 
             // Root.FirstNode is the book container. Each child is one book: a Detail element
             // first, then one Pictures element per page.
-            IEnumerable<XElement> lEnumnodes = (from lNodes in (this.xXmlDataBase.Root.FirstNode as XElement).Elements()
-                                                select lNodes);
+            IEnumerable<XElement> lEnumnodes = (this.xXmlDataBase.Root.FirstNode as XElement).Elements();
             foreach (var item in lEnumnodes)
             {
                 XiaoRenShuOfflineModel lXrsOffineMode = new XiaoRenShuOfflineModel();
@@ -187,10 +186,10 @@ namespace Common
             // Any old node for this id is dropped, so the index keeps one node per BookId.
             if (xXrsModelDic.ContainsKey(aId))
             {
-                System.Collections.Generic.IEnumerable<System.Xml.Linq.XElement> lEnumNodes = from mNodes in lRootNodes.Elements()
-                                                                                               where mNodes.Attribute("BookId").Value == aId
-                                                                                               select mNodes;
-                System.Xml.Linq.Extensions.Remove(lEnumNodes);
+                IEnumerable<XElement> lEnumNodes = from mNodes in lRootNodes.Elements()
+                                                   where mNodes.Attribute("BookId").Value == aId
+                                                   select mNodes;
+                lEnumNodes.Remove();
             }
             lRootNodes.Add(lXrsElement);
             this.UpdateXmlDatabase();
@@ -256,12 +255,9 @@ namespace Common
                     // ImageSavedEvent.
                     if (!xFileStoreage.FileExists(mSavePath))
                     {
-                        byte[] mContentArray = new byte[0];
                         PicDownloader.DownloadPic(lDownloadUrl, (byte[] e) =>
                         {
-                            mContentArray = new byte[e.Length];
-                            mContentArray = e;
-                            lSaveResult = SaveImageToDisk(aId, mSavePath, mContentArray);
+                            lSaveResult = SaveImageToDisk(aId, mSavePath, e);
                             mPicDownloadSync.Set();
                         }, () =>
                         {
@@ -340,7 +336,7 @@ namespace Common
         /// <returns></returns>
         public XiaoRenShuOfflineModel GetXRSOffineModel(string aId)
         {
-            XiaoRenShuOfflineModel mXrsModel = new XiaoRenShuOfflineModel();
+            XiaoRenShuOfflineModel mXrsModel;
             if (xXrsModelDic.ContainsKey(aId))
             {
                 // Returns the cached instance itself, so changes made by the caller show up in the

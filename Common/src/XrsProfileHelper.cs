@@ -163,7 +163,7 @@ namespace Common
 
         public List<XElement> GetAllRecord()
         {
-            return this.xProfileDoc.Root.Elements().ToList<XElement>();
+            return this.xProfileDoc.Root.Elements().ToList();
         }
 
         public void ClearRecrods()

@@ -136,12 +136,12 @@ namespace XXXiaoRenShu
                 string log = aExc.ToString();
                 // The exception's Length is appended directly after the exception text, with no
                 // separator.
-                if ((aExc) is MyCrypteException)
+                if (aExc is MyCrypteException)
                 {
                     log += (aExc as MyCrypteException).Length;
                 }
                 // The log is written as UTF-8 bytes.
-                byte[] bytes = UTF8Encoding.UTF8.GetBytes(log);
+                byte[] bytes = Encoding.UTF8.GetBytes(log);
                 fs.Write(bytes, 0, bytes.Length);
                 fs.Flush();
                 fs.Close();

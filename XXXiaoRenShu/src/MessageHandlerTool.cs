@@ -222,13 +222,11 @@ namespace XXXiaoRenShu
 
         public void SendMessage(String aContent)
         {
-            int aCtr = 0;
             // Blocks the calling thread in 2-second steps until the socket tool reports any
             // status, with no upper bound.
             while (ConnectStatu == "Unkown")
             {
                 System.Threading.Thread.Sleep(2000);
-                aCtr++;
             }
 
             // Only "Closed" stops the send; "Disconnected" and every other state still send.

@@ -60,7 +60,7 @@ namespace XXXiaoRenShu
             }
             // Two tiles per row, each row 280 high. For example, 5 tiles give 5/2 + 5%2 = 3 rows,
             // so a height of 840.
-            wrpComicIndex.Height = (wrpComicIndex.Children.Count / 2 + wrpComicIndex.Children.Count % 2) * 280;
+            wrpComicIndex.Height = (wrpComicIndex.Children.Count / 2 + wrpComicIndex.Children.Count % 2) * ComicDownloadedIndexControl.ControlHeight;
         }
 
         private void ComicLocalIndexOnDeletedFinished(ComicDownloadedIndexControl aDownloadedIndexControl)
@@ -93,7 +93,7 @@ namespace XXXiaoRenShu
             }
             // Two tiles per row, each row 230 high. For example, 5 tiles give (5+1)/2 = 3 rows, so
             // a height of 690.
-            wpnOfflineIndex.Height = (wpnOfflineIndex.Children.Count + 1) / 2 * 230;
+            wpnOfflineIndex.Height = (wpnOfflineIndex.Children.Count + 1) / 2 * OfflineIndexControl.ControlHeight;
         }
 
         private void DeleteNodeFromList(OfflineIndexControl aControl)

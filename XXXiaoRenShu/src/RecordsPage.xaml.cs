@@ -80,7 +80,7 @@ namespace XXXiaoRenShu
                         stpRecord.Children.Insert(0, aProfileRecordControl);
                         ++aCounter;
                     }
-                    stpRecord.Height = aCounter * 80;
+                    stpRecord.Height = aCounter * ProfileRecordControl.ControlHeight;
                     break;
                 case "comic":
                     xCurrentRecordCount = mComicRecords.Count;
@@ -112,7 +112,7 @@ namespace XXXiaoRenShu
                     }
                     // Favourite covers sit two to a row, each row 280 high, and a partial row
                     // counts as a full one. 5 covers give 3 rows and a height of 840.
-                    wrpFavo.Height = (aCounter / 2 + aCounter % 2) * 280;
+                    wrpFavo.Height = (aCounter / 2 + aCounter % 2) * ComicIndexControl.ControlHeight;
                     break;
             }
         }

@@ -116,8 +116,8 @@ namespace XXXiaoRenShu
 
         private void AppendXrsInfoToGlobal(string[] aPicPaths, string aDescription)
         {
-            ((System.Windows.Application.Current as App)).XrsBooksPaths = aPicPaths;
-            ((System.Windows.Application.Current as App)).BookDescription = aDescription;
+            (Application.Current as App).XrsBooksPaths = aPicPaths;
+            (Application.Current as App).BookDescription = aDescription;
         }
 
         /// <summary>

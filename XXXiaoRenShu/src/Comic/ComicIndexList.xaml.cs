@@ -70,7 +70,7 @@ namespace XXXiaoRenShu
                     }
                     // Two entries per row, each row 280 high, rounding up. For example, 5 entries
                     // give 3 rows, or 840.
-                    wrpContainer.Height = (((mParams.Length - 3) / 2) + (mParams.Length - 3) % 2) * 280;
+                    wrpContainer.Height = (((mParams.Length - 3) / 2) + (mParams.Length - 3) % 2) * ComicIndexControl.ControlHeight;
                     DisplayPageInfo(xPageInfo);
                     xPageHelper.UnlockPage();
                 }

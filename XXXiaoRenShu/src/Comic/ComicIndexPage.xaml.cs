@@ -192,7 +192,7 @@ namespace XXXiaoRenShu
                 }
                 // Length - 3 is the tile count, laid out two per row, 280 high. For example, 3
                 // tiles give 2 rows, so a height of 560.
-                stpMainIndex.Height = ((mParams.Length - 3) / 2 + (mParams.Length - 3) % 2) *280;
+                stpMainIndex.Height = ((mParams.Length - 3) / 2 + (mParams.Length - 3) % 2) * ComicIndexControl.ControlHeight;
                 DisplayPageInfo(xPageInfo);
                 xPageHelper.UnlockPage();
             });

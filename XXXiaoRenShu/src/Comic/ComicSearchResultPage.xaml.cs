@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Common;
+using ComicHelper;
 using Microsoft.Phone.Controls;
 using System.Text.RegularExpressions;
 
@@ -112,7 +113,7 @@ namespace XXXiaoRenShu.Comic
                                            // the site root as the cover address.
                                            NavigationService.Navigate(
                                        new Uri(
-                                           string.Format("/Comic/ComicDetailPage.xaml?BookId=/comic/{0}&Title={1}&CoverPath={2}&Downloaded=No", xClickedBookId,Uri.EscapeDataString(xClickedBookTitle.Split(new string[]{"-","-"},StringSplitOptions.RemoveEmptyEntries)[0]),Uri.EscapeDataString("http://www.imanhua.com"+mContent[4])),
+                                           string.Format("/Comic/ComicDetailPage.xaml?BookId=/comic/{0}&Title={1}&CoverPath={2}&Downloaded=No", xClickedBookId,Uri.EscapeDataString(xClickedBookTitle.Split(new string[]{"-","-"},StringSplitOptions.RemoveEmptyEntries)[0]),Uri.EscapeDataString(ComicProfileHelper.ComicDomain+mContent[4])),
                                            UriKind.RelativeOrAbsolute));
                                        }
                 );

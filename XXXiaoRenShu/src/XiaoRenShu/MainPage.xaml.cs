@@ -41,7 +41,7 @@ namespace XXXiaoRenShu
             xPageInfoDic.Add("stpShortSeries", new PageInfo());   
             xPageInfoDic.Add("stpLongSeries", new PageInfo());   
             xMsgHandlerTool.RegisterCallBack("ServerXiaoRenShuIndex", OnGetIndexSuccess);
-            xMsgHandlerTool.ArgPassToHandler = "115,116,117";
+            xMsgHandlerTool.ArgPassToHandler = xCurrentRange;
             xMsgHandlerTool.SendMessage("ClientGetXiaoRenShuIndex:1|"+xCurrentRange);
             ChangeXRSPageEvent += (i, s) =>
                 {

@@ -43,7 +43,7 @@ namespace XXXiaoRenShu
         /// </summary>
         private void DisplayResult(string[] mResults)
         {
-            var mTmpArray = new string[3];
+            string[] mTmpArray;
             XiaoRenShuIndexControl mTmpControl = null;
             stpResultZone.Children.Clear();
             for (var i = 0; i < mResults.Length; i++)
