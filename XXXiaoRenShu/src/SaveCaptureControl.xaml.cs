@@ -23,12 +23,12 @@ namespace XXXiaoRenShu
                 IsCancelVisible = true,
                 Body = this
             };
-            xMessagePrompt.Completed += mPopup_Completed;
+            xMessagePrompt.Completed += xMessagePrompt_Completed;
             imgCapturePic.Source = aBitmap;
             txtSaveName.Text = DateTime.Now.ToString().Replace("/", "").Replace(":", "").Replace(" ", "") + ".jpg";
         }
 
-        void mPopup_Completed(object sender, PopUpEventArgs<string, PopUpResult> e)
+        void xMessagePrompt_Completed(object sender, PopUpEventArgs<string, PopUpResult> e)
         {
 
             if (e.PopUpResult == PopUpResult.Ok)

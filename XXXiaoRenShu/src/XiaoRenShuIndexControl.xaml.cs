@@ -85,9 +85,9 @@ namespace XXXiaoRenShu
                 {
                     Dispatcher.BeginInvoke(() =>
                     {
-                        object[] xObj2 = obj as object[];
-                        AppendXrsInfoToGlobal(xObj2[0] as string[], xObj2[1] as string);
-                        GoToDetailPage(xObj2[2].ToString(), xObj2[3].ToString(),false);
+                        object[] xResultParameters = obj as object[];
+                        AppendXrsInfoToGlobal(xResultParameters[0] as string[], xResultParameters[1] as string);
+                        GoToDetailPage(xResultParameters[2].ToString(), xResultParameters[3].ToString(),false);
                     });
                 }, null);
             xMsgHdlTool.SendMessage("ClientGetXiaoRenShu:" + BookId);

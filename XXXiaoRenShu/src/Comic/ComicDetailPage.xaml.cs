@@ -392,7 +392,7 @@ namespace XXXiaoRenShu.Comic
             {
                 // No button matches before Loaded builds the list, or when the chapter lies outside
                 // the window shown.
-                var aUi = wrpDownload.Children.FirstOrDefault(aUi1 => FilterChapterIdFromUrl((aUi1 as HyperlinkButton).Tag.ToString()) == GlobalHelper.DownloadedChapterId);
+                var aUi = wrpDownload.Children.FirstOrDefault(aChild => FilterChapterIdFromUrl((aChild as HyperlinkButton).Tag.ToString()) == GlobalHelper.DownloadedChapterId);
                 if (aUi != null)
                 {
                     (aUi as HyperlinkButton).IsEnabled = false;

@@ -89,18 +89,18 @@ namespace XXXiaoRenShu
             xCurrentPage++;
             // Odd client pages send "0" and even ones send "1", so two pages sharing a server page
             // differ only in this value.
-            var aParam1 = xCurrentPage%2 == 0 ? "1" : "0";
+            var mHalf = xCurrentPage%2 == 0 ? "1" : "0";
             // Maps the client page to the server page. Pages 1 and 2 map to 1 (view.html), 3 and 4
             // to 2 (view_p2.html), and 5 to 3.
-            var aParam2 = xCurrentPage/xTotalPageInServer + xCurrentPage%xTotalPageInServer;
-            if (aParam2 == 1)
+            var mPageNo = xCurrentPage/xTotalPageInServer + xCurrentPage%xTotalPageInServer;
+            if (mPageNo == 1)
             {
-                xMsgHandler.SendMessage(string.Format("ClientGetComicIndex:{0}view.html#best|{1}|24", xCategoryUrl, aParam1));
+                xMsgHandler.SendMessage(string.Format("ClientGetComicIndex:{0}view.html#best|{1}|24", xCategoryUrl, mHalf));
 
                 return;
             }
             xMsgHandler.SendMessage(string.Format("ClientGetComicIndex:{0}view_p{1}.html#best|{2}|24", xCategoryUrl,
-                                                  aParam2.ToString(), aParam1));
+                                                  mPageNo.ToString(), mHalf));
         }
 
         private void AppbarPreviewOnClick(object sender, EventArgs eventArgs)
@@ -112,16 +112,16 @@ namespace XXXiaoRenShu
             }
             xPageHelper.LockPage();
             xCurrentPage--;
-            var aParam1 = xCurrentPage % 2 == 0 ? "1" : "0";
+            var mHalf = xCurrentPage % 2 == 0 ? "1" : "0";
             // Same mapping as the next-page handler, applied after stepping back.
-            var aParam2 = xCurrentPage / xTotalPageInServer + xCurrentPage % xTotalPageInServer;
-            if (aParam2 == 1)
+            var mPageNo = xCurrentPage / xTotalPageInServer + xCurrentPage % xTotalPageInServer;
+            if (mPageNo == 1)
             {
-                xMsgHandler.SendMessage(string.Format("ClientGetComicIndex:{0}view.html#best|{1}|24", xCategoryUrl, aParam1));
+                xMsgHandler.SendMessage(string.Format("ClientGetComicIndex:{0}view.html#best|{1}|24", xCategoryUrl, mHalf));
                 return;
             }
             xMsgHandler.SendMessage(string.Format("ClientGetComicIndex:{0}view_p{1}.html#best|{2}|24", xCategoryUrl,
-                                                  aParam2.ToString(), aParam1));
+                                                  mPageNo.ToString(), mHalf));
         }
 
         private void AppbarRefreshOnClick(object sender, EventArgs e)

@@ -70,7 +70,7 @@ namespace XXXiaoRenShu
                 // The page stays locked until OnGetComicIndex unlocks it on the UI thread.
                 xPageHelper.LockPage();
                 xCurrentPage++;
-                string mRandom = xCurrentPage % 2 == 0 ? "1" : "0";
+                string mHalf = xCurrentPage % 2 == 0 ? "1" : "0";
                 // Two consecutive client pages share one server page and differ only in the parity
                 // flag. Pages 1 and 2 give server page 1 with flags 0 and 1; pages 3 and 4 give
                 // page 2; page 5 gives page 3.
@@ -78,13 +78,13 @@ namespace XXXiaoRenShu
                 // The URL for server page 1 has no _pN suffix.
                 if (mPageNo == 1)
                 {
-                    xMsgHandler.SendMessage("ClientGetComicIndex:" + "/comic/japan/view.html#best|" + mRandom + "|" +
+                    xMsgHandler.SendMessage("ClientGetComicIndex:" + "/comic/japan/view.html#best|" + mHalf + "|" +
                                         xCountPerPage);
                 }
                 else
                 {
                     xMsgHandler.SendMessage("ClientGetComicIndex:" + "/comic/japan/view_p" + mPageNo + ".html#best|" +
-                                            mRandom + "|" +
+                                            mHalf + "|" +
                                             xCountPerPage);
                 }
             }
@@ -100,17 +100,17 @@ namespace XXXiaoRenShu
             {
                 xPageHelper.LockPage();
                 xCurrentPage--;
-                string mRandom = xCurrentPage % 2 == 0 ? "1" : "0";
+                string mHalf = xCurrentPage % 2 == 0 ? "1" : "0";
                 int mPageNo = xCurrentPage / xTotalPageInServer + xCurrentPage % xTotalPageInServer;
                 if (mPageNo == 1)
                 {
-                    xMsgHandler.SendMessage("ClientGetComicIndex:" + "/comic/japan/view.html#best|" + mRandom + "|" +
+                    xMsgHandler.SendMessage("ClientGetComicIndex:" + "/comic/japan/view.html#best|" + mHalf + "|" +
                                         xCountPerPage);
                 }
                 else
                 {
                     xMsgHandler.SendMessage("ClientGetComicIndex:" + "/comic/japan/view_p" + mPageNo + ".html#best|" +
-                                            mRandom + "|" +
+                                            mHalf + "|" +
                                             xCountPerPage);
                 }
             }
